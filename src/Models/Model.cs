@@ -156,7 +156,7 @@ public static class ModelChecks
     {
       // Besides a valid map index, -1 is accepted.
       Check(material.Texture >= -1 && material.Texture < model.Maps.Length, "Invalid material");
-      Check(material.Mode <= SurfaceMode.Mask && material.Cutoff is >= 0 and <= 1, "Invalid alpha");
+      Check(material.Mode <= SurfaceMode.Transparent && material.Cutoff is >= 0 and <= 1, "Invalid alpha");
       Finite(material.Color, 4L);
       Finite(material.TilingOffset, 4L);
     }

@@ -31,7 +31,7 @@ internal sealed class AnimatedHand
 
         var bodyLocal = new Dictionary<BoneSlot, System.Numerics.Vector3>();
         foreach (var (slot, bone) in bones)
-            if (slot == hand || slot >= BoneSlot.LeftAnkle)
+            if (slot == hand || slot >= BoneSlot.LeftHandThumb1)
             {
                 var p = body.InverseTransformPoint(bone.position);
                 bodyLocal.Add(slot, new System.Numerics.Vector3(p.x, p.y, p.z));

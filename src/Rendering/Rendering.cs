@@ -141,7 +141,7 @@ internal sealed partial class ModelAssets : IDisposable {
 			node.localRotation = new Quaternion(pose[3], pose[4], pose[5], pose[6]);
 			node.localScale = new Vector3(pose[7], pose[8], pose[9]);
 			// Dictionary.Add throws if two parts share a bone slot.
-			if (part.BoneSlot != BoneSlot.Unknown) { boneMap.Add(part.BoneSlot, node); }
+			if (part.BoneSlot != BoneSlot.None) { boneMap.Add(part.BoneSlot, node); }
 		}
 		// Renderers are added only after every transform exists, because bone indices may point to
 		// any part.

@@ -83,7 +83,7 @@ internal sealed class ThirdPersonCamera : IDisposable
         // save.
         if (saveAt > 0 && Time.realtimeSinceStartup >= saveAt) { saveAt = 0; current.Changed(); }
         // With no target set, Begin leaves every camera alone this frame.
-        if (camera.Mode == ViewMode.FirstPerson) { waiting = false; Suspend(); return null; }
+        if (camera.Mode == ViewMode.First) { waiting = false; Suspend(); return null; }
 
         var player = ClientPlayer.Instance;
         var man = player ? player.playerMan : null;
