@@ -28,12 +28,41 @@ internal sealed class Play : IDisposable
         return this;
     }
 
+    /// <summary>Writes the preferences file the mod finds at start.</summary>
+    public Play Prefer(string json)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Preferences));
+        File.WriteAllText(Preferences, json);
+        return this;
+    }
+
+    /// <summary>Starts the game, or quits it and starts it again over the same folder.</summary>
     public Play Start()
     {
+        Game?.Dispose();
         Console.SetOut(log);
         Game = new Game(Root);
         return this;
     }
+
+    public List<string> Texts => Game.Texts().Select(t => t.Text).ToList();
+
+    /// <summary>Clicks the centre of the text shown with this label, then lets a frame draw the change.</summary>
+    public void Click(string label)
+    {
+        var (_, centre) = Game.Texts().Last(t => t.Text == label);
+        Game.Click(centre.x, centre.y);
+        Game.Frames(2);
+    }
+
+    public void Press(string key)
+    {
+        Game.Press(key);
+        Game.Frames(2);
+    }
+
+    public UnityEngine.SkinnedMeshRenderer Suit(PlayerManager player = null) =>
+        (player ?? Game.Local).thirdPersonMan.bodyAnim.transform.Find("PlayerJumpsuit").GetComponent<UnityEngine.SkinnedMeshRenderer>();
 
     /// <summary>Runs frames until the condition holds; the mod reads files on worker threads.</summary>
     public void Until(Func<bool> done, string what)

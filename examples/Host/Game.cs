@@ -269,11 +269,17 @@ public sealed class Game : IDisposable
     public string LobbyData() => string.Join(Environment.NewLine,
         SteamMatchmaking.Dump(Lobby, LobbyKey).Select(m => $"  {m.Member}{(m.Member == Self.m_SteamID ? " (you)" : "")}: {(m.Value.Length == 0 ? "(none)" : m.Value)}"));
 
-    public void Dispose()
+    /// <summary>What BepInEx does when the plug-in is unloaded; the scene stays.</summary>
+    public void Unload()
     {
         if (unloaded) return;
         unloaded = true;
         plugin.Unload();
+    }
+
+    public void Dispose()
+    {
+        Unload();
         foreach (var root in roots) Object.Destroy(root);
     }
 }
