@@ -65,6 +65,19 @@ public class Jobs
     }
 
     [Fact]
+    public void CustomizablesMenuOffersTheF8ButtonAndClosingItClosesTheWardrobe()
+    {
+        using var play = new Play().Started();
+        play.Game.Local.customizablesMenuOpen = true;
+        play.Game.Frames(2);
+        play.Click("F8   MODELS");
+        Assert.Contains("Close  F8", play.Texts);
+        play.Game.Local.customizablesMenuOpen = false;
+        play.Game.Frames(2);
+        Assert.Empty(play.Texts);
+    }
+
+    [Fact]
     public void LocalAvatarReplacesTheBodyAndUnloadRestoresIt()
     {
         using var play = new Play().Add("alpha", "test.alpha").Prefer(Wearing).Started();

@@ -26,6 +26,7 @@ while ((line = Console.ReadLine()) != null)
             case "alt": game.AltMove(F(words[1]), F(words[2])); break;
             case "walk": game.Walk(int.Parse(words[1])); break;
             case "remote": game.AddRemote(int.Parse(words[1]), ulong.Parse(words[2]), words[3], words.Length > 4 ? string.Join(' ', words[4..]) : null); break;
+            case "menu": game.Local.customizablesMenuOpen = !game.Local.customizablesMenuOpen; break;
             case "lobby": Console.WriteLine(game.LobbyData()); break;
             case "screen": Console.Write(game.Show()); break;
             case "quit": return 0;
