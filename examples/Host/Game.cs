@@ -232,7 +232,7 @@ public sealed class Game : IDisposable
     }
 
     static Transform Find(Transform root, string name) =>
-        root.name == name ? root : root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
+        root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
 
     /// <summary>The texts of every open canvas in drawing order, each with its centre in screen pixels.</summary>
     public List<(string Text, Vector2 Centre)> Texts() =>
