@@ -7,10 +7,8 @@
  * unneeded assets after each pass. Animate runs in LateUpdate, and lobby and player work each sit
  * behind their own FeatureGuard.
  */
-using BepInEx.Logging;
 using Fusion;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using DravoTix.VRMAvatarMod.Models;
 using DravoTix.VRMAvatarMod.Networking;
 using DravoTix.VRMAvatarMod.Rendering;

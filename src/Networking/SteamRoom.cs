@@ -5,7 +5,6 @@
  */
 using System.Collections.Generic;
 using Steamworks;
-using UnityEngine;
 
 namespace DravoTix.VRMAvatarMod.Networking;
 

@@ -5,7 +5,6 @@
  * value is a model id or a dash.
  */
 using System.Globalization;
-using System.Runtime;
 using DravoTix.VRMAvatarMod.Models;
 namespace DravoTix.VRMAvatarMod.Networking;
 public sealed class Sync

@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using BepInEx.Logging;
 using DravoTix.VRMAvatarMod.Models;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx.Logging;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using DravoTix.VRMAvatarMod.Models;
 using UnityEngine;

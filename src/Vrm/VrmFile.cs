@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using DravoTix.VRMAvatarMod.Models;
-using UnityEngine;
 
 namespace DravoTix.VRMAvatarMod.Vrm;
 

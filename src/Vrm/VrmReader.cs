@@ -17,7 +17,6 @@ using System.IO;
 using System.Linq;
 using System.Numerics;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 
 namespace DravoTix.VRMAvatarMod.Vrm;
