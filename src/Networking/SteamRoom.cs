@@ -52,7 +52,7 @@ internal sealed class SteamRoom : IRoom
     }
 
     public string Read(ulong member) =>
-        SteamMatchmaking.GetLobbyMemberData(id, new CSteamID(member), "dravotix.vrmavatarmod.model");
+        SteamMatchmaking.GetLobbyMemberData(id, new CSteamID(member), ModInfo.LobbyKey);
 
-    public void Write(string value) => SteamMatchmaking.SetLobbyMemberData(id, "dravotix.vrmavatarmod.model", value);
+    public void Write(string value) => SteamMatchmaking.SetLobbyMemberData(id, ModInfo.LobbyKey, value);
 }
