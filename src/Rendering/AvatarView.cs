@@ -13,7 +13,6 @@ using System.IO;
 using DravoTix.VRMAvatarMod.Models;
 using UnityEngine;
 using UnityEngine.Rendering;
-using BoneSlot = DravoTix.VRMAvatarMod.Models.BoneSlot;
 using Object = UnityEngine.Object;
 
 namespace DravoTix.VRMAvatarMod.Rendering;
@@ -39,7 +38,7 @@ internal sealed class AvatarView : IDisposable
     private readonly AnimatedHand leftHand, rightHand;
     private readonly SpringPlayer springs;
     private readonly Animator armAnimator;
-    private readonly Transform srcHip, dstHip, sourceThigh, avatarThigh;
+    private readonly Transform sourceHip, avatarHip, sourceThigh, avatarThigh;
     private Vector3 sampleOrigin;
     private Quaternion initialSource, initialAvatar;
     private float sourceSwing, avatarSwing;
@@ -56,15 +55,15 @@ internal sealed class AvatarView : IDisposable
     /// Unity's bool conversion is false for destroyed objects, so this turns false once any of
     /// these is destroyed.
     /// </summary>
-    public bool Alive => (bool)anchor && (bool)source && (bool)srcHip && (bool)dstHip;
+    public bool Alive => anchor && source && sourceHip && avatarHip;
 
     public AvatarView(ThirdPersonManager owner, ModelAssets model, string modelId)
     {
         ModelId = modelId;
         var body = owner.bodyAnim.transform;
-        var suitT = body.Find("PlayerJumpsuit");
-        if (!suitT) throw new InvalidDataException("Missing PlayerJumpsuit on the third-person model");
-        source = suitT.GetComponent<SkinnedMeshRenderer>();
+        var suit = body.Find("PlayerJumpsuit");
+        if (!suit) throw new InvalidDataException("Missing PlayerJumpsuit on the third-person model");
+        source = suit.GetComponent<SkinnedMeshRenderer>();
         if (!source || !source.sharedMesh) throw new InvalidDataException("No skinned player body");
 
         anchor = new GameObject("DravoTix-VRMAvatarMod");
@@ -74,24 +73,24 @@ internal sealed class AvatarView : IDisposable
         try
         {
             anchor.transform.SetParent(body, false);
-            var (renderers, target) = model.Instantiate(anchor.transform, suitT.gameObject.layer);
+            var (nodes, target) = model.Instantiate(anchor.transform, suit.gameObject.layer);
 
             var sourceBones = source.bones;
             var bind = ReadBindPose(source.sharedMesh, sourceBones.Length);
-            var names = new Dictionary<string, (Transform, Matrix4x4)>();
+            var names = new Dictionary<string, (Transform Bone, Matrix4x4 Bind)>();
             // Each entry maps a skin bone name to its bind-pose transform in body space: the
             // inverse bind matrix gives bone to mesh, and the suit-to-body matrix carries that
             // into body space.
-            var bodyFromSource = body.worldToLocalMatrix * suitT.localToWorldMatrix;
+            var bodyFromSource = body.worldToLocalMatrix * suit.localToWorldMatrix;
             for (var i = 0; i < sourceBones.Length; i++)
-                if ((bool)sourceBones[i]) names[sourceBones[i].name] = (sourceBones[i], bodyFromSource * bind[i].inverse);
+                if (sourceBones[i]) names[sourceBones[i].name] = (sourceBones[i], bodyFromSource * bind[i].inverse);
 
             var bindPose = new Dictionary<BoneSlot, Matrix4x4>();
             var driven = new Dictionary<BoneSlot, Transform>();
             foreach (var slot in target.Keys)
             {
-                // Slots numbered 23 and up are not matched to skin bones.
-                if ((byte)slot >= 23) continue;
+                // Finger slots are not matched to skin bones.
+                if (slot >= BoneSlot.LeftHandThumb1) continue;
                 // Chest takes Spine1 only when the avatar also has an UpperChest, which then takes
                 // Spine2; otherwise Chest takes Spine2.
                 var name = "mixamorig:" + slot switch
@@ -104,12 +103,12 @@ internal sealed class AvatarView : IDisposable
                 };
                 if (!names.TryGetValue(name, out var pair))
                     throw new InvalidDataException("Missing source bone " + name);
-                bindPose.Add(slot, pair.Item2);
-                driven.Add(slot, pair.Item1);
+                bindPose.Add(slot, pair.Bind);
+                driven.Add(slot, pair.Bone);
             }
 
-            srcHip = driven[BoneSlot.Hips];
-            dstHip = target[BoneSlot.Hips];
+            sourceHip = driven[BoneSlot.Hips];
+            avatarHip = target[BoneSlot.Hips];
             sourceThigh = driven[BoneSlot.LeftUpLeg];
             avatarThigh = target[BoneSlot.LeftUpLeg];
 
@@ -117,13 +116,13 @@ internal sealed class AvatarView : IDisposable
             // gives the scale, e.g. 1.0 over 0.8 gives 1.25. The hip is measured from the body
             // origin, so a root off the ground skews it, and a zero, negative, infinite or NaN
             // result is rejected.
-            var hip = body.InverseTransformPoint(dstHip.position).y;
+            var hip = body.InverseTransformPoint(avatarHip.position).y;
             var scale = bindPose[BoneSlot.Hips].m13 / hip;
             if (!(scale > 0f) || !float.IsFinite(scale)) throw new InvalidDataException("Place the root at ground level");
             anchor.transform.localScale = Vector3.one * scale;
 
             if (model.Springs is { Segments.Length: > 0 } spring)
-                springs = new SpringPlayer(spring, renderers, Mathf.Abs(anchor.transform.lossyScale.x));
+                springs = new SpringPlayer(spring, nodes, Mathf.Abs(anchor.transform.lossyScale.x));
 
             // aim maps each arm and leg bone to its child for the rest alignment below, and each
             // leg chain also gets a Limb whose goal is the game's foot bone.
@@ -162,18 +161,18 @@ internal sealed class AvatarView : IDisposable
                 // capped at 0.46, so 0.03 over 0.25 gives 0.15.
                 var span = (body.InverseTransformPoint(target[a].position) - body.InverseTransformPoint(target[b].position)).magnitude;
                 if (span > 1e-4f && clearance > 0f)
-                    arms.Add(new Arm(target[a], target[b], target[c], other, dstHip, Mathf.Min(0.46f, 1.25f * clearance / span)));
+                    arms.Add(new Arm(target[a], target[b], target[c], other, avatarHip, Mathf.Min(0.46f, 1.25f * clearance / span)));
             }
             Guard(BoneSlot.LeftArm, BoneSlot.LeftForeArm, BoneSlot.LeftHand, right);
             Guard(BoneSlot.RightArm, BoneSlot.RightForeArm, BoneSlot.RightHand, left);
 
-            // renderers and model.Parts share indices; parts whose slot has no game bone get no
+            // nodes and model.Parts share indices; parts whose slot has no game bone get no
             // link.
-            for (var i = 0; i < renderers.Length; i++)
+            for (var i = 0; i < nodes.Length; i++)
             {
                 var slot = model.Parts[i].BoneSlot;
                 if (!driven.ContainsKey(slot)) continue;
-                var avatarTransform = renderers[i];
+                var avatarTransform = nodes[i];
                 // The rest rotation starts from the avatar bone's current orientation in body
                 // space. Hand bones first get their hand's calibration, and chain bones are turned
                 // so the direction to their child matches the game's bind direction between the
@@ -182,12 +181,12 @@ internal sealed class AvatarView : IDisposable
                 var rotation = Quaternion.Inverse(body.rotation) * avatarTransform.rotation;
                 if (slot == BoneSlot.LeftHand) rotation = leftHand.Calibration * rotation;
                 if (slot == BoneSlot.RightHand) rotation = rightHand.Calibration * rotation;
-                if (aim.TryGetValue(slot, out var key))
+                if (aim.TryGetValue(slot, out var child))
                 {
                     var start = bindPose[slot];
-                    var end = bindPose[key];
+                    var end = bindPose[child];
                     var bindAim = new Vector3(end.m03 - start.m03, end.m13 - start.m13, end.m23 - start.m23);
-                    rotation = Quaternion.FromToRotation(body.InverseTransformDirection(target[key].position - avatarTransform.position), bindAim) * rotation;
+                    rotation = Quaternion.FromToRotation(body.InverseTransformDirection(target[child].position - avatarTransform.position), bindAim) * rotation;
                 }
                 links.Add((driven[slot], avatarTransform, Quaternion.Inverse(bindPose[slot].rotation) * rotation));
             }
@@ -196,12 +195,12 @@ internal sealed class AvatarView : IDisposable
             // duplicates.
             foreach (var name in new[] { "PlayerJumpsuit", "Player_Shirt", "Head", "Hand.L", "Hand.R" })
             {
-                var neighbour = body.Find(name);
-                if (neighbour) Remember(neighbour.GetComponent<SkinnedMeshRenderer>());
+                var child = body.Find(name);
+                if (child) Remember(child.GetComponent<SkinnedMeshRenderer>());
             }
             var hats = owner.hatObjs;
             Remember(owner.shirt);
-            if (hats != null) foreach (var hat in hats) if (hat) foreach (var render in hat.GetComponentsInChildren<Renderer>(true)) Remember(render);
+            if (hats != null) foreach (var hat in hats) if (hat) foreach (var renderer in hat.GetComponentsInChildren<Renderer>(true)) Remember(renderer);
         }
         catch
         {
@@ -228,7 +227,7 @@ internal sealed class AvatarView : IDisposable
 
     private void Remember(Renderer part)
     {
-        if ((bool)part && replaced.Add(part.GetInstanceID())) original.Add((part, part.forceRenderingOff));
+        if (part && replaced.Add(part.GetInstanceID())) original.Add((part, part.forceRenderingOff));
     }
 
     public int Layer => source.gameObject.layer;
@@ -254,7 +253,7 @@ internal sealed class AvatarView : IDisposable
         // reach and finger poses, then legs, and springs last, each step working on the results of
         // the steps before it.
         foreach (var (driven, avatar, rest) in links) avatar.rotation = driven.rotation * rest;
-        dstHip.position = srcHip.position;
+        avatarHip.position = sourceHip.position;
         foreach (var arm in arms) arm.Adjust();
         var armed = armAnimator && armAnimator.isActiveAndEnabled;
         // The animator's holding flags choose the hand poses, and Advance returns the weight that
@@ -266,17 +265,17 @@ internal sealed class AvatarView : IDisposable
         leftHand.Apply();
         rightHand.Apply();
         foreach (var leg in legs) leg.Solve();
-        springs?.Animate(dstHip.position, Time.deltaTime, !hiding);
+        springs?.Animate(avatarHip.position, Time.deltaTime, !hiding);
         if (localCamera && !reported) CheckMovement();
         if (hiding) return;
         // Flags are re-read on each change to hidden, so Restore returns whatever the game set
         // while the avatar was off.
         for (var i = 0; i < original.Count; i++)
-            if ((bool)original[i].part) original[i] = (original[i].part, original[i].part.forceRenderingOff);
+            if (original[i].part) original[i] = (original[i].part, original[i].part.forceRenderingOff);
         anchor.SetActive(true);
         hiding = true;
         foreach (var (part, _) in original)
-            if ((bool)part) part.forceRenderingOff = true;
+            if (part) part.forceRenderingOff = true;
     }
 
     /// <summary>
@@ -285,8 +284,8 @@ internal sealed class AvatarView : IDisposable
     /// </summary>
     private void CheckMovement()
     {
-        var source = Quaternion.Inverse(srcHip.rotation) * sourceThigh.rotation;
-        var avatar = Quaternion.Inverse(dstHip.rotation) * avatarThigh.rotation;
+        var source = Quaternion.Inverse(sourceHip.rotation) * sourceThigh.rotation;
+        var avatar = Quaternion.Inverse(avatarHip.rotation) * avatarThigh.rotation;
         var origin = anchor.transform.position;
         if (!sampling)
         {
@@ -307,8 +306,8 @@ internal sealed class AvatarView : IDisposable
 
     private void Restore()
     {
-        if ((bool)anchor) anchor.SetActive(false);
-        foreach (var (part, forced) in original) if ((bool)part) part.forceRenderingOff = forced;
+        if (anchor) anchor.SetActive(false);
+        foreach (var (part, forced) in original) if (part) part.forceRenderingOff = forced;
         hiding = false;
     }
 
@@ -324,7 +323,7 @@ internal sealed class AvatarView : IDisposable
         }
         finally
         {
-            if ((bool)anchor) Object.Destroy(anchor);
+            if (anchor) Object.Destroy(anchor);
         }
     }
 
@@ -360,9 +359,9 @@ internal sealed class AvatarView : IDisposable
             var push = Mathf.Min(clearance, Mathf.Max(0f, 0.58f - Vector3.Dot(upper, side))) * weight;
             if (push <= 1e-4f) return;
             // The wrist's world rotation is kept so the hand does not swing with the shoulder.
-            var wristAbove = wrist.rotation;
+            var wristRotation = wrist.rotation;
             shoulder.rotation = Quaternion.FromToRotation(upper, upper + side * push) * shoulder.rotation;
-            wrist.rotation = wristAbove;
+            wrist.rotation = wristRotation;
         }
     }
 
@@ -394,7 +393,7 @@ internal sealed class AvatarView : IDisposable
             // side is the part of the upper bone at right angles to the target direction, so the
             // joint keeps bending the way it already points.
             var side = up - Vector3.Dot(up, direction) * direction;
-            var wristAbove = end.rotation;
+            var endRotation = end.rotation;
             // With no bend to keep, the straight chain is just turned toward the target.
             if (side.sqrMagnitude > 1e-8f)
             {
@@ -407,7 +406,7 @@ internal sealed class AvatarView : IDisposable
                 middle.rotation = Quaternion.FromToRotation(end.position - middle.position, origin + direction * distance - middle.position) * middle.rotation;
             }
             else start.rotation = Quaternion.FromToRotation(end.position - origin, direction) * start.rotation;
-            end.rotation = wristAbove;
+            end.rotation = endRotation;
         }
     }
 }
