@@ -83,16 +83,16 @@ internal sealed class AnimatedHand
     {
         if (localForward.sqrMagnitude > 0f)
         {
-            var herAnatomicalForward = wrist.TransformDirection(localForward);
+            var posedForward = wrist.TransformDirection(localForward);
             var posedDown = wrist.position - elbow.position;
-            var bend = Vector3.Angle(herAnatomicalForward, posedDown);
+            var bend = Vector3.Angle(posedForward, posedDown);
             // At a weight of 0.5 the limit is 43.5 degrees.
             var limit = Mathf.Lerp(32f, 55f, weight);
             // For a bend of 60 and a limit of 40, a third of the 60-degree correction is applied,
             // leaving exactly 40. The correction is premultiplied, so it acts in world space.
             if (bend > limit)
                 wrist.rotation = Quaternion.Slerp(Quaternion.identity,
-                                                  Quaternion.FromToRotation(herAnatomicalForward, posedDown),
+                                                  Quaternion.FromToRotation(posedForward, posedDown),
                                                   1 - limit / bend) * wrist.rotation;
         }
         foreach (var (bone, relaxed, closed) in fingers)
