@@ -136,8 +136,8 @@ public static class ModelChecks
       // Every parent comes before its child, which makes node 0 the only root.
       Check(node == 0 ? part.Parent == -1 : part.Parent >= 0 && part.Parent < node,
         "Invalid hierarchy");
-      // Slot value 0 may repeat; any other slot may appear at most once.
-      Check(Enum.IsDefined(part.BoneSlot) && ((byte)part.BoneSlot == 0 || assigned.Add(part.BoneSlot)),
+      // None may repeat; any other slot may appear at most once.
+      Check(Enum.IsDefined(part.BoneSlot) && (part.BoneSlot == BoneSlot.None || assigned.Add(part.BoneSlot)),
         "Invalid or repeated BoneSlot");
       Finite(part.Pose, 10L);
       var length = 0f;
