@@ -186,11 +186,11 @@ internal sealed class Board : IDisposable
         var mouse = Mouse.current; if (mouse is null) return;
         // Uses the smaller screen-to-reference ratio, as the canvas scaler's Expand mode does. At
         // 1920×1080 that is min(1.6, 1.5) = 1.5.
-        float luscale = Mathf.Min(Screen.width / RefSize.x, Screen.height / RefSize.y); if (luscale <= 0) return;
+        float scale = Mathf.Min(Screen.width / RefSize.x, Screen.height / RefSize.y); if (scale <= 0) return;
         var p = mouse.position.ReadValue();
         // Measures from the screen centre, flips y, and shifts by half the panel size, so the
         // screen centre maps to (width/2, height/2).
-        var uiPoint = new Vector2((p.x - Screen.width * .5f) / luscale + width * .5f, (Screen.height * .5f - p.y) / luscale + height * .5f);
+        var uiPoint = new Vector2((p.x - Screen.width * .5f) / scale + width * .5f, (Screen.height * .5f - p.y) / scale + height * .5f);
         // Stops after the first click, so at most one action fires per press and earlier entries
         // win where rectangles overlap.
         foreach (var hit in hits) { bool on = hit.Bounds.Contains(uiPoint); hit.Surface.color = on ? hit.Hot : hit.Normal; if (on && mouse.leftButton.wasPressedThisFrame) { hit.Click(); return; } }
