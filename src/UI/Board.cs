@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Il2CppInterop.Runtime;
 using DravoTix.VRMAvatarMod.Models;
 using DravoTix.VRMAvatarMod.Rendering;
 using UnityEngine;
@@ -57,7 +58,7 @@ internal sealed class Board : IDisposable
         this.width = width; this.height = height;
         // Everything after this point runs in try, and a failure disposes the half-built canvas
         // before it rethrows.
-        canvas = new GameObject("DravoTix-VRMAvatarMod · Wardrobe", Il2CppInterop.Runtime.Il2CppType.Of<RectTransform>());
+        canvas = new GameObject("DravoTix-VRMAvatarMod · Wardrobe", Il2CppType.Of<RectTransform>());
         try
         {
             UnityEngine.Object.DontDestroyOnLoad(canvas);
@@ -68,9 +69,9 @@ internal sealed class Board : IDisposable
             canvas.AddComponent<GraphicRaycaster>();
             // A new RectTransform is centred on its parent by default, which is the centre Poll
             // assumes when it maps the mouse.
-            panel = new GameObject("Board", Il2CppInterop.Runtime.Il2CppType.Of<RectTransform>()).GetComponent<RectTransform>();
+            panel = new GameObject("Board", Il2CppType.Of<RectTransform>()).GetComponent<RectTransform>();
             panel.SetParent(canvas.transform, false); panel.sizeDelta = new Vector2(width, height); panel.anchoredPosition = Vector2.zero;
-            var builtin = Resources.GetBuiltinResource(Il2CppInterop.Runtime.Il2CppType.Of<Font>(), "LegacyRuntime.ttf").Cast<Font>();
+            var builtin = Resources.GetBuiltinResource(Il2CppType.Of<Font>(), "LegacyRuntime.ttf").Cast<Font>();
             // Works on a copy, so setting fontNames leaves the shared built-in font untouched;
             // Dispose destroys only this copy.
             font = UnityEngine.Object.Instantiate(builtin);
@@ -91,7 +92,7 @@ internal sealed class Board : IDisposable
 
     private RectTransform Element(string name, float x, float y, float w, float h)
     {
-        var rt = new GameObject(name, Il2CppInterop.Runtime.Il2CppType.Of<RectTransform>()).GetComponent<RectTransform>();
+        var rt = new GameObject(name, Il2CppType.Of<RectTransform>()).GetComponent<RectTransform>();
         rt.SetParent(panel, false);
         // The top-left anchor and pivot, with y negated, let callers give y downward from the
         // panel's top edge.
