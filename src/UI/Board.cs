@@ -175,7 +175,7 @@ internal sealed class Board : IDisposable
         if (!texture) { Box(x, y, size, size, Active); Label(symbol, x, y, size, size, (int)(size * .34f), Cream, TextAnchor.MiddleCenter, true); return; }
         var raw = Element("Model portrait", x, y, size, size).gameObject.AddComponent<RawImage>();
         // Fits the texture inside the square and centres it. For example, a 200×100 texture in an
-        // 80 square scales by 0.4 to 80×32, and its position moves down by 24.
+        // 80 square scales by 0.4 to 80×40, and its position moves down by 20.
         float scale = size / Math.Max(texture.width, texture.height);
         raw.rectTransform.sizeDelta = new Vector2(texture.width * scale, texture.height * scale);
         raw.rectTransform.anchoredPosition += new Vector2((size - texture.width * scale) / 2, (texture.height * scale - size) / 2);
