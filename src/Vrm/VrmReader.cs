@@ -296,16 +296,16 @@ internal sealed class VrmReader : IDisposable
         channel.Step = channel.Type == 5121 ? 1 : channel.Type == 5123 ? 2 : 4;
         var view = View(acc.GetProperty("bufferView").GetInt32());
         int offset = Int(acc, "byteOffset");
-        int rawStep = components * channel.Step;
+        int itemSize = components * channel.Step;
         // A zero view stride means items sit back to back, so the stride becomes the item size. A
         // given stride that is smaller than the item size is rejected below.
-        channel.Stride = view.Stride == 0 ? rawStep : view.Stride;
+        channel.Stride = view.Stride == 0 ? itemSize : view.Stride;
         // The last item needs only its own components, not a full stride: 3 VEC3 floats at stride
         // 16 span 2*16+12 = 44 bytes.
-        long resolvedLength = (channel.Count - 1L) * channel.Stride + rawStep;
+        long resolvedLength = (channel.Count - 1L) * channel.Stride + itemSize;
         // The absolute start must also be aligned to the component size, and the span must fit
         // inside the view after byteOffset and stay within 256 MiB.
-        if (offset < 0 || channel.Stride < rawStep || ((long)view.Position + offset) % channel.Step != 0 ||
+        if (offset < 0 || channel.Stride < itemSize || ((long)view.Position + offset) % channel.Step != 0 ||
             resolvedLength + offset > view.Size || resolvedLength > 256 * 1024 * 1024)
             throw new InvalidDataException("Accessor outside its buffer view");
         channel.Data = Bytes(view.Position + offset, (int)resolvedLength);
@@ -888,9 +888,9 @@ internal sealed class VrmReader : IDisposable
     internal static Vector3 Vector(JsonElement obj, string key, float y = 0)
     {
         var value = Values(obj, key, 0, y, 0);
-        var result = new Vector3(-value[0], value[1], value[2]);
-        Require(float.IsFinite(result.LengthSquared()), "Invalid spring " + key);
-        return result;
+        var vector = new Vector3(-value[0], value[1], value[2]);
+        Require(float.IsFinite(vector.LengthSquared()), "Invalid spring " + key);
+        return vector;
     }
 
     /// <summary>
@@ -925,7 +925,7 @@ internal sealed class VrmReader : IDisposable
             }).ToArray()).ToArray();
         var springs = Array(springExtension, "springs");
         var reachable = new HashSet<int>();
-        var result = new List<SpringSegment>();
+        var segments = new List<SpringSegment>();
         // Collider-test budget, spent on every group reference and on each segment times its
         // distinct contacts. Example: a spring with one 10-collider group and 5 joints spends 10 +
         // 4*10 = 50.
@@ -965,16 +965,15 @@ internal sealed class VrmReader : IDisposable
                 // validated.
                 if (joint + 1 == joints.Length) break;
                 int child = PartIndex(joints[joint + 1].GetProperty("node").GetInt32());
-                // The local list shadows the field, so the model's nodes are reached through
-                // this.result. The next joint must be a descendant, not necessarily a direct
-                // child, found by walking parents up to the root.
-                int parent = this.result.Nodes[child].Parent;
-                while (parent >= 0 && parent != part) parent = this.result.Nodes[parent].Parent;
+                // The next joint must be a descendant, not necessarily a direct child, found by
+                // walking parents up to the root.
+                int parent = result.Nodes[child].Parent;
+                while (parent >= 0 && parent != part) parent = result.Nodes[parent].Parent;
                 Require(parent == part, "Spring joints must follow the node hierarchy");
-                result.Add(new SpringSegment(part, child, center, radius, stiffness, drag, gravity, contacts));
+                segments.Add(new SpringSegment(part, child, center, radius, stiffness, drag, gravity, contacts));
             }
         }
         // Segments are sorted by head part, and springs.Length is passed as the spring count.
-        return new SpringRig(colliders, [.. result.OrderBy(s => s.Head)], springs.Length);
+        return new SpringRig(colliders, [.. segments.OrderBy(s => s.Head)], springs.Length);
     }
 }
