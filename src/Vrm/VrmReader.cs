@@ -597,8 +597,8 @@ internal sealed class VrmReader : IDisposable
     /// </summary>
     private Group ReadGroup(int node, JsonElement mesh, int skin)
     {
-        var g = new Group { Node = node };
-        ReadSkin(g, skin);
+        var group = new Group { Node = node };
+        ReadSkin(group, skin);
         var sections = new List<Section>();
         var ranges = new Dictionary<Channels, (int Start, int Count)>();
         int count = 0;
@@ -663,13 +663,13 @@ internal sealed class VrmReader : IDisposable
             }
             sections.Add(new Section { Triangles = triangles, Material = material });
         }
-        g.Sections = sections.ToArray();
-        g.Vertices = new float[count * 3];
-        g.Normals = new float[count * 3];
-        g.UV = new float[count * 2];
+        group.Sections = sections.ToArray();
+        group.Vertices = new float[count * 3];
+        group.Normals = new float[count * 3];
+        group.UV = new float[count * 2];
         // Counts holds the number of influences for each vertex, and Weights lists the influences
         // flat in vertex order; both stay empty without a skin.
-        g.Counts = skin >= 0 ? new byte[count] : [];
+        group.Counts = skin >= 0 ? new byte[count] : [];
         var influences = new List<Influence>(skin >= 0 ? count * 2 : 0);
         // Ranges are processed by their start so influences are appended in vertex order, matching
         // Counts.
@@ -683,24 +683,24 @@ internal sealed class VrmReader : IDisposable
             {
                 int vertex = range.Start + i;
                 // X is negated for positions and normals to mirror the model.
-                g.Vertices[vertex * 3] = -position.Value(i, 0);
-                g.Vertices[vertex * 3 + 1] = position.Value(i, 1);
-                g.Vertices[vertex * 3 + 2] = position.Value(i, 2);
-                g.Normals[vertex * 3] = -normal.Value(i, 0);
-                g.Normals[vertex * 3 + 1] = normal.Value(i, 1);
-                g.Normals[vertex * 3 + 2] = normal.Value(i, 2);
+                group.Vertices[vertex * 3] = -position.Value(i, 0);
+                group.Vertices[vertex * 3 + 1] = position.Value(i, 1);
+                group.Vertices[vertex * 3 + 2] = position.Value(i, 2);
+                group.Normals[vertex * 3] = -normal.Value(i, 0);
+                group.Normals[vertex * 3 + 1] = normal.Value(i, 1);
+                group.Normals[vertex * 3 + 2] = normal.Value(i, 2);
                 if (uv != null)
                 {
-                    g.UV[vertex * 2] = uv.Value(i, 0);
+                    group.UV[vertex * 2] = uv.Value(i, 0);
                     // V is flipped; without UVs these entries stay 0.
-                    g.UV[vertex * 2 + 1] = 1 - uv.Value(i, 1);
+                    group.UV[vertex * 2 + 1] = 1 - uv.Value(i, 1);
                 }
             }
             if (skin >= 0)
-                ReadWeights(g, influences, channels, range.Start, range.Count);
+                ReadWeights(group, influences, channels, range.Start, range.Count);
         }
-        g.Weights = [.. influences];
-        return g;
+        group.Weights = [.. influences];
+        return group;
     }
 
     /// <summary>
@@ -708,7 +708,7 @@ internal sealed class VrmReader : IDisposable
     /// that they sum to about 1. It rescales them to exactly 1, appends them to output, and stores
     /// their number in Counts.
     /// </summary>
-    private void ReadWeights(Group g, List<Influence> output, Channels channels, int start, int count)
+    private void ReadWeights(Group group, List<Influence> output, Channels channels, int start, int count)
     {
         var joints = ReadChannel(channels.Joints, "VEC4", count, true);
         var weights = ReadChannel(channels.Weights, "VEC4", count, normalized: true);
@@ -727,7 +727,7 @@ internal sealed class VrmReader : IDisposable
                 int bone = joints.Index(vertex, slot);
                 // Joint indices are read unsigned, so only the upper bound needs checking; a
                 // negative float weight fails weight > 0.
-                Require(bone < g.Bones.Length && weight > 0 && weight <= 1, "Invalid skin weight or joint");
+                Require(bone < group.Bones.Length && weight > 0 && weight <= 1, "Invalid skin weight or joint");
                 int place = used++;
                 // Insertion sort: weights of 0.3 and then 0.7 end up as best = [0.7, 0.3].
                 while (place > 0 && best[place - 1].Weight < weight)
@@ -741,7 +741,7 @@ internal sealed class VrmReader : IDisposable
             // The sum must lie within 0.02 of 1. Normalized bytes 128 and 127 give 0.502 + 0.498
             // and pass, while an all-zero vertex sums to 0 and fails.
             Require(Math.Abs(total - 1) < .02f, "Unnormalized vertex weights");
-            g.Counts[start + vertex] = used;
+            group.Counts[start + vertex] = used;
             for (int i = 0; i < used; i++)
             {
                 best[i].Weight /= total;
