@@ -25,23 +25,23 @@ internal sealed class HandPose
     BoneSlot Bone(int digit, int joint) => (BoneSlot)((byte)first + 3 * digit + joint);
 
     var forward = Vector3.Zero;
-    var toIndex = Vector3.Zero;
-    var toThrough = Vector3.Zero;
+    var firstKnuckle = Vector3.Zero;
+    var lastKnuckle = Vector3.Zero;
     var found = 0;
     for (var finger = 1; finger <= 4; finger++)
     {
       if (!points.TryGetValue(Bone(finger, 0), out var near)) continue;
-      // toIndex keeps the first knuckle found and toThrough the last, giving a line across the
-      // hand.
-      if (found++ == 0) toIndex = near;
-      toThrough = near;
+      // firstKnuckle keeps the first knuckle found and lastKnuckle the last, giving a line across
+      // the hand.
+      if (found++ == 0) firstKnuckle = near;
+      lastKnuckle = near;
       forward += near - wrist;
     }
     Forward = Unit(forward);
     if (Forward == Vector3.Zero) return;
 
-    var through = Unit(toThrough - toIndex);
-    var orthogonal = Unit(Vector3.Cross(Forward, through));
+    var across = Unit(lastKnuckle - firstKnuckle);
+    var orthogonal = Unit(Vector3.Cross(Forward, across));
     // The normal is flipped so it never points up.
     if (orthogonal.Y > 0) orthogonal = -orthogonal;
     if (orthogonal == Vector3.Zero)
@@ -51,16 +51,16 @@ internal sealed class HandPose
 
     for (var digit = 0; digit < 5; digit++)
     {
-      var passenger = Forward;
+      var direction = Forward;
       for (var depth = 0; depth < 3; depth++)
       {
         var slot = Bone(digit, depth);
         if (!points.TryGetValue(slot, out var from)) continue;
         // The tip joint has no next bone, so it reuses the direction of the previous segment.
         if (depth < 2 && points.TryGetValue(Bone(digit, depth + 1), out var to))
-          passenger = Unit(to - from);
-        var passengerAxis = digit == 0 ? depth == 0 ? Palm + 0.5f * through : through + 0.25f * Palm : Palm;
-        var axis = Unit(Vector3.Cross(passenger, passengerAxis));
+          direction = Unit(to - from);
+        var curl = digit == 0 ? depth == 0 ? Palm + 0.5f * across : across + 0.25f * Palm : Palm;
+        var axis = Unit(Vector3.Cross(direction, curl));
         if (axis == Vector3.Zero) continue;
         var relaxed = digit == 0 ? 6.0f : (depth == 1 ? 15.0f : 8) + 2.0f * (digit - 1);
         // Angles grow by 2 per finger past the index. The index middle joint goes from 15 to 76,
