@@ -36,7 +36,7 @@ sealed class Session : IDisposable
     public Selections Prefs { get; }
     public string LastError { get; private set; } = "";
     public List<Peer> Peers { get; private set; } = [];
-    public Networking.Sync Sync { get; } = new();
+    public Sync Sync { get; } = new();
 
     readonly FeatureGuard lobby = new();
     readonly FeatureGuard players = new();
@@ -76,7 +76,7 @@ sealed class Session : IDisposable
     /// <summary>
     /// Starts at -1, which Unresolved never equals, so the first pass always logs link counts.
     /// </summary>
-    int lastUnmatched = -1;
+    int lastUnresolved = -1;
     /// <summary>
     /// False after a failed load, so Changed never writes over the unreadable file and a scan does
     /// not clear the load error.
@@ -271,10 +271,10 @@ sealed class Session : IDisposable
             }
             else
             {
-                int raw = pm.Object.InputAuthority.PlayerId;
+                int slot = pm.Object.InputAuthority.PlayerId;
                 // Maps the Fusion player id to a lobby member; a missing mapping or announcement
                 // marks the player unresolved and uses the Unmatched fallback.
-                if (!Sync.TryMember(raw, out ulong member) || !Sync.Remote.TryGetValue(member, out string? announced))
+                if (!Sync.TryMember(slot, out ulong member) || !Sync.Remote.TryGetValue(member, out string? announced))
                 {
                     Unresolved++;
                     modelId = Prefs.Unmatched(Available);
@@ -338,10 +338,10 @@ sealed class Session : IDisposable
             bindingErrors.Remove(id);
 
         // Logs link counts only when they change.
-        if (Peers.Count != seen.Count || lastUnmatched != Unresolved)
+        if (Peers.Count != seen.Count || lastUnresolved != Unresolved)
         {
             Plugin.Logger.LogInfo($"Avatar links: matched {seen.Count}, unmatched {Unresolved}");
-            lastUnmatched = Unresolved;
+            lastUnresolved = Unresolved;
         }
 
         // Sorted by member id for a stable order across passes.
@@ -486,7 +486,7 @@ sealed class Session : IDisposable
         foreach (Task<Model> task in reading.Values)
         {
             // observe only the failure branch; never block the frame waiting
-            task.ContinueWith(static t => ObserveFailure(t),
+            task.ContinueWith(ObserveFailure,
                 TaskContinuationOptions.OnlyOnFaulted);
         }
 
