@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using DravoTix.VRMAvatarMod.Models;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -41,7 +42,7 @@ internal sealed class ThirdPersonCamera : IDisposable
     Vector3 position, savedPosition;
     Quaternion rotation, savedRotation;
     int mask;
-    Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<RaycastHit> hits;
+    Il2CppStructArray<RaycastHit> hits;
     PlayerManager owner;
     Camera collectedFor;
     Vector3 previousPosition;
@@ -72,8 +73,8 @@ internal sealed class ThirdPersonCamera : IDisposable
         target = null;
         var camera = current.Prefs.Camera;
 
-        var key = Keyboard.current;
-        if (!menu && key != null && key.f5Key.wasPressedThisFrame)
+        var keyboard = Keyboard.current;
+        if (!menu && keyboard != null && keyboard.f5Key.wasPressedThisFrame)
         {
             camera.Cycle();
             Plugin.Logger.LogInfo($"Camera mode: {camera.Mode}");
@@ -124,8 +125,8 @@ internal sealed class ThirdPersonCamera : IDisposable
         UpdateLocomotion(fps, man.transform.position);
 
         var mouse = Mouse.current;
-        if (!menu && mouse != null && key != null &&
-            (key.leftAltKey.isPressed || key.rightAltKey.isPressed))
+        if (!menu && mouse != null && keyboard != null &&
+            (keyboard.leftAltKey.isPressed || keyboard.rightAltKey.isPressed))
         {
             // On the first orbit frame the game's look sensitivity is saved and zeroed, so
             // Alt-drag turns only this camera.
