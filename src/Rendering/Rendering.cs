@@ -14,7 +14,6 @@ using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using DravoTix.VRMAvatarMod.Models;
 using UnityEngine;
-using Math = System.Math;
 
 namespace DravoTix.VRMAvatarMod.Rendering;
 
