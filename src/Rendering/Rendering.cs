@@ -239,14 +239,14 @@ internal sealed class SpringPlayer {
 		for (int i = 0; i < obstacles.Length; i++) {
 			var collider = rig.Colliders[i];
 			var node = nodes[collider.Node];
-			var pose = node.TransformPoint(ToUnity(collider.Offset));
+			var start = node.TransformPoint(ToUnity(collider.Offset));
 			// An equal tail and offset describe a sphere; otherwise the two points are the ends of
 			// a capsule.
-			var tip = collider.Tail == collider.Offset ? pose : node.TransformPoint(ToUnity(collider.Tail));
+			var tip = collider.Tail == collider.Offset ? start : node.TransformPoint(ToUnity(collider.Tail));
 			var sc = node.lossyScale;
 			// The radius grows with the largest absolute scale axis: radius 0.05 under scale (1,
 			// 2, -3) becomes 0.15.
-			obstacles[i] = new(ToPoint(pose), ToPoint(tip),
+			obstacles[i] = new(ToPoint(start), ToPoint(tip),
 				collider.Radius * MathF.Max(MathF.Abs(sc.x), MathF.Max(MathF.Abs(sc.y), MathF.Abs(sc.z))));
 		}
 
