@@ -171,7 +171,7 @@ internal sealed class Wardrobe(Session session) : IDisposable
                 // While only the customizables menu is open, a small board holding a single F8
                 // button is shown instead of the full menu.
                 board = new(1200, 720, false);
-                board.Button(L("F8   MODELS", "F8   角色模型"), 1200 - 216, 22, 183, 44, () => Open(player!), true);
+                board.Button(L("F8   MODELS", "F8   角色模型"), 1200 - 216, 22, 183, 44, () => Open(player), true);
             }
             return;
         }
