@@ -265,7 +265,7 @@ internal sealed class ThirdPersonCamera : IDisposable
         // The sampled state, combined with grounded, is written to every tracked animator each
         // frame, between samples too.
         var frame = motion.ForFrame(fps.grounded);
-        foreach (var (animator, hasCrouch, hasAir, state) in animators)
+        foreach (var (animator, hasCrouch, hasAir, _) in animators)
             if (animator) ApplyMotion(animator, hasCrouch, hasAir, frame);
         if (frame.MidAir && !loggedAir) { loggedAir = true; Plugin.Logger.LogInfo("Local movement: entered MidAir"); }
         else if (!frame.MidAir && loggedAir && !loggedLanding) { loggedLanding = true; Plugin.Logger.LogInfo($"Local movement: landed, {frame}"); }
